@@ -398,6 +398,14 @@ public class SimulationManager : MonoBehaviour
         // initialised a second time below after RecalculateOrbit has already done so.
         RecalculateOrbit();
         SyncLastParameters();
+
+        if (timeSlider != null)
+        {
+            timeSlider.minValue = startTime;
+            timeSlider.maxValue = orbitData[orbitData.Count - 1].time;
+            timeSlider.value = currentTime;
+        }
+
         UpdateBodyPositions(currentTime);
         UpdateLensMaterial();
         
@@ -570,6 +578,8 @@ public class SimulationManager : MonoBehaviour
                     displayMassB = massB;
                     displayRadiusA = currentVisRadA;
                     displayRadiusB = currentVisRadB;
+                    displaySpinA = spinA;
+                    displaySpinB = spinB;
                     return;
                 }
 
