@@ -105,8 +105,8 @@ namespace UnityEngine
 
         public void SetData<T>(T[] values) where T : struct
         {
-            byte[] bytes = MemoryMarshal.AsBytes(values.AsSpan()).ToArray();
-            Array.Copy(bytes, data, Math.Min(bytes.Length, data.Length));
+            Span<byte> bytes = MemoryMarshal.AsBytes(values.AsSpan());
+            bytes.Slice(0, Math.Min(bytes.Length, data.Length)).CopyTo(data);
         }
 
         public void Release() { }
