@@ -111,11 +111,11 @@ Shader "Custom/BlackHoleLens"
                 float3 pos = _WorldSpaceCameraPos;
                 float3 dir = normalize(world.xyz / world.w - pos);
 
-                // After the merger the remnant stands in the A slots, at the origin like body C.
+                // After the merger the remnant stands in the A slots, where body C is.
                 bool merged = _RadiusB <= 0.0;
                 float radiusA = merged ? _RadiusC : _RadiusA;
                 float typeA = merged ? _IsNSC : _BodyTypeA;
-                float3 posA = merged ? 0.0 : _PosA.xyz;
+                float3 posA = _PosA.xyz;
                 float3 posB = _PosB.xyz;
 
                 float escape = 2.0 * (length(pos - posA) + max(_DiskRadiusA * _MassA, _DiskRadiusB * _MassB));

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -68,8 +69,9 @@ public class CameraController : MonoBehaviour, IDragHandler, IPointerClickHandle
         // 當有兩個手指按下時，進行雙指捏合計算
         if (touchCount >= 2)
         {
-            var t1 = Touchscreen.current.touches[0];
-            var t2 = Touchscreen.current.touches[1];
+            var pressed = Touchscreen.current.touches.Where(touch => touch.press.isPressed).ToArray();
+            var t1 = pressed[0];
+            var t2 = pressed[1];
 
             Vector2 pos1 = t1.position.ReadValue();
             Vector2 pos2 = t2.position.ReadValue();

@@ -737,8 +737,8 @@ public class SimulationManager : MonoBehaviour
     {
         if (lensMaterial == null) return;
 
-        lensMaterial.SetVector("_PosA", bodyA != null ? bodyA.transform.position : Vector3.zero);
-        lensMaterial.SetVector("_PosB", bodyB != null ? bodyB.transform.position : Vector3.zero);
+        lensMaterial.SetVector("_PosA", bodyA != null && bodyA.activeSelf ? bodyA.transform.position : bodyC != null ? bodyC.transform.position : Vector3.zero);
+        lensMaterial.SetVector("_PosB", bodyB != null && bodyB.activeSelf ? bodyB.transform.position : bodyC != null ? bodyC.transform.position : Vector3.zero);
         lensMaterial.SetFloat("_MassA", displayMassA);
         lensMaterial.SetFloat("_MassB", displayMassB);
         lensMaterial.SetFloat("_BodyTypeA", bodyTypeA);

@@ -248,6 +248,8 @@ public class SimulationTests
         Assert.Equal(1f, lens.GetFloat("_MergeProgress"));
         Assert.Equal(sim.displayRadiusC, lens.GetFloat("_RadiusA"));
         Assert.Equal(0f, lens.GetFloat("_MassB"));
+        posA = lens.GetVector("_PosA");
+        AssertNear(scene.bodyC.transform.position, new Vector3(posA.x, posA.y, posA.z));
     }
 
     [Fact]
