@@ -164,7 +164,7 @@ public class GravityWaveGrid : MonoBehaviour
         waveCompute.SetInt("preload", isPreload ? 1 : 0);
 
         // 分派執行緒組 (Dispatch) -> (200 * 200) / 256 = 157 組
-        int threadGroups = Mathf.CeilToInt((float)vertexCount / 256f);
+        int threadGroups = Mathf.CeilToInt(vertexCount / 256f);
         waveCompute.Dispatch(kernelIndex, threadGroups, 1, 1);
 
         // 非同步讀取 GPU 資料回傳 CPU 以更新 Unity Mesh
@@ -176,8 +176,7 @@ public class GravityWaveGrid : MonoBehaviour
                 isVertexReading = false;
                 if (!req.hasError && mesh != null)
                 {
-                    var agrcvVertices = req.GetData<Vector3>();
-                    agrcvVertices.CopyTo(vertices);
+                    req.GetData<Vector3>().CopyTo(vertices);
                     mesh.vertices = vertices;
                     mesh.RecalculateNormals();
                 }
@@ -192,8 +191,7 @@ public class GravityWaveGrid : MonoBehaviour
                 isColorReading = false;
                 if (!req.hasError && mesh != null)
                 {
-                    var agrcvColors = req.GetData<Color>();
-                    agrcvColors.CopyTo(colors);
+                    req.GetData<Color>().CopyTo(colors);
                     mesh.colors = colors;
                 }
             });
