@@ -520,8 +520,8 @@ public class SimulationManager : MonoBehaviour
 
         // 合并后的质量与自转计算
         float mergedMass = (massA + massB) * 0.95f; 
-        float youngsTerm = 1.732f * massA * massB;
-        float mergedSpin = Mathf.Min((spinA * massA * massA + spinB * massB * massB + youngsTerm) / (mergedMass * mergedMass), 0.99f);
+        float orbitalTerm = 1.732f * massA * massB;
+        float mergedSpin = Mathf.Min((spinA * massA * massA + spinB * massB * massB + orbitalTerm) / (mergedMass * mergedMass), 0.99f);
 
         // At or before the first frame everything is reset, so scrubbing back undoes any merger
         // state.
@@ -588,13 +588,13 @@ public class SimulationManager : MonoBehaviour
                 if (t < 0f)
                 {
                     isMergerPhase = true;
-                    bool isBinaryNS_local = (bodyTypeA == 1 && bodyTypeB == 1);
+                    bool isBinaryNS = (bodyTypeA == 1 && bodyTypeB == 1);
                     bool isHybrid = (bodyTypeA != bodyTypeB);
-                    float currentVisRadC = GetVisualRadius(mergedMass, mergedSpin, isBinaryNS_local ? 1 : 0);
-                    float cruiseStateTargetDist = currentVisRadC * 0.5f; 
+                    float currentVisRadC = GetVisualRadius(mergedMass, mergedSpin, isBinaryNS ? 1 : 0);
+                    float mergeTargetDist = currentVisRadC * 0.5f; 
                     // Goes 0 at contact to 1 at half the remnant radius; stretchValue = sin(π·f)
                     // peaks midway and returns to 0 at both ends.
-                    float interpolationFactor = Mathf.Clamp01(Mathf.InverseLerp(visualContactDist, cruiseStateTargetDist, currentDist));
+                    float interpolationFactor = Mathf.Clamp01(Mathf.InverseLerp(visualContactDist, mergeTargetDist, currentDist));
                     float stretchValue = Mathf.Sin(Mathf.PI * interpolationFactor);
 
                     // Below 0.05 units apart the pair is swapped for the single remnant body C.
@@ -641,8 +641,8 @@ public class SimulationManager : MonoBehaviour
                         }
                         
                         // 仅 NS 触发视觉拉伸，且仅作用于自身模型
-                        float stretchA = (bodyTypeA == 1) ? nsStretchStrength : (isBinaryNS_local ? nsStretchStrength * 0.2f : 0f);
-                        float stretchB = (bodyTypeB == 1) ? nsStretchStrength : (isBinaryNS_local ? nsStretchStrength * 0.2f : 0f);
+                        float stretchA = (bodyTypeA == 1) ? nsStretchStrength : (isBinaryNS ? nsStretchStrength * 0.2f : 0f);
+                        float stretchB = (bodyTypeB == 1) ? nsStretchStrength : (isBinaryNS ? nsStretchStrength * 0.2f : 0f);
 
                         BHMorpher m1 = bodyA.GetComponent<BHMorpher>();
                         BHMorpher m2 = bodyB.GetComponent<BHMorpher>();
@@ -653,7 +653,7 @@ public class SimulationManager : MonoBehaviour
                     {
                         bodyA.SetActive(false); bodyB.SetActive(false); bodyC.SetActive(true);
                         bodyC.transform.position = Vector3.zero;
-                        bodyC.GetComponent<MeshRenderer>().sharedMaterial = isBinaryNS_local ? nsMaterial : mergerMaterial;
+                        bodyC.GetComponent<MeshRenderer>().sharedMaterial = isBinaryNS ? nsMaterial : mergerMaterial;
                     }
                     diskMergeProgress = interpolationFactor; 
                     return;
@@ -672,12 +672,12 @@ public class SimulationManager : MonoBehaviour
                 bool useNSC = false;
                 float fadeOutFactor = 0f;
                 
-                bool isPeriodicNS = (bodyTypeA == 1 && bodyTypeB == 1);
+                bool isBinaryNSRemnant = (bodyTypeA == 1 && bodyTypeB == 1);
                 // An NS-NS remnant at or above maxNSMass first shows as an NS and then collapses
                 // to a BH as the damping decays.
-                bool initialMassExceeded = isPeriodicNS && mergedMass >= maxNSMass;
+                bool initialMassExceeded = isBinaryNSRemnant && mergedMass >= maxNSMass;
                 
-                if (isPeriodicNS)
+                if (isBinaryNSRemnant)
                 {
                     if (initialMassExceeded)
                     {
@@ -698,9 +698,9 @@ public class SimulationManager : MonoBehaviour
                 }
 
                 // 体积：超质量 NS 在 NS 与 BH 半径之间过渡；其余 NS 保持 NS 半径；BH 与混合体使用 BH 半径。
-                float zeroNoHairRadius = GetVisualRadius(mergedMass, mergedSpin, 1);
-                float zeroHairRadius = GetVisualRadius(mergedMass, mergedSpin, 0);
-                float finalVisRadC = initialMassExceeded ? Mathf.Lerp(zeroNoHairRadius, zeroHairRadius, fadeOutFactor) : (isPeriodicNS ? zeroNoHairRadius : zeroHairRadius);
+                float nsRadiusC = GetVisualRadius(mergedMass, mergedSpin, 1);
+                float bhRadiusC = GetVisualRadius(mergedMass, mergedSpin, 0);
+                float finalVisRadC = initialMassExceeded ? Mathf.Lerp(nsRadiusC, bhRadiusC, fadeOutFactor) : (isBinaryNSRemnant ? nsRadiusC : bhRadiusC);
                 BHMorpher mC = bodyC.GetComponent<BHMorpher>();
                 if (mC != null)
                 {
@@ -710,12 +710,12 @@ public class SimulationManager : MonoBehaviour
                         mC.ResetMesh();
                     }
                     
-                    // 【核心同步】计算合并后 NS 自转的倍频引力波张力 (Strain)
-                    float bodyRot = Mathf.Lerp(orbitData[i].strain, orbitData[i+1].strain, segmentProgress) 
+                    // 计算合并后 NS 自转的倍频引力波张力 (Strain)
+                    float ringdownAmplitude = Mathf.Lerp(orbitData[i].strain, orbitData[i+1].strain, segmentProgress) 
                                   * Mathf.Cos(phase * 2.0f)
                                   * (useNSC ? 8.0f : 1.0f); // NS倍频增幅补偿
                                   
-                    mC.UpdateRingdown(finalVisRadC, bodyRot);
+                    mC.UpdateRingdown(finalVisRadC, ringdownAmplitude);
                 }
                 
                 displayRadiusC = finalVisRadC;
