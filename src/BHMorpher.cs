@@ -149,10 +149,10 @@ public class BHMorpher : MonoBehaviour
     {
         // 連星合併時的 Ringdown 振盪效果
         float modifiedAmp = amplitude * 0.02f; 
-        float currentScaleXZ = 1f + modifiedAmp;
+        float currentScaleX = 1f + modifiedAmp;
         // The floor of 0.01 keeps the square root and the division finite if amplitude drives the
         // x scale to zero or below.
-        float currentScaleY = 1f / Mathf.Sqrt(Mathf.Max(0.01f, currentScaleXZ));
+        float currentScaleYZ = 1f / Mathf.Sqrt(Mathf.Max(0.01f, currentScaleX));
 
         for (int i = 0; i < baseVertices.Length; i++)
         {
@@ -160,9 +160,9 @@ public class BHMorpher : MonoBehaviour
             
             // 疊加振幅振盪，並恢復為 R*2 直徑
             morphVertices[i] = new Vector3(
-                v.x * currentScaleXZ,
-                v.y * currentScaleY,
-                v.z * currentScaleY
+                v.x * currentScaleX,
+                v.y * currentScaleYZ,
+                v.z * currentScaleYZ
             ) * (finalRadius * 2f);
         }
 
