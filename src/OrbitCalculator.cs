@@ -91,18 +91,18 @@ public static class OrbitCalculator
 
             // --- 重心位置依質量加權分配 ---
             // Unity +Y 朝上作為轉軸
-            float posA_val = pRel * (massB / totalMass);
-            float posB_val = pRel * (massA / totalMass);
+            float orbitRadiusA = pRel * (massB / totalMass);
+            float orbitRadiusB = pRel * (massA / totalMass);
 
             data.positionA = new Vector3(
-                posA_val * Mathf.Cos(phase),
+                orbitRadiusA * Mathf.Cos(phase),
                 0f,
-                posA_val * Mathf.Sin(phase)
+                orbitRadiusA * Mathf.Sin(phase)
             );
             data.positionB = new Vector3(
-                -posB_val * Mathf.Cos(phase),
+                -orbitRadiusB * Mathf.Cos(phase),
                 0f,
-                -posB_val * Mathf.Sin(phase)
+                -orbitRadiusB * Mathf.Sin(phase)
             );
 
             // Strain uses the unmodified omega, so it keeps rising through contact.
@@ -123,8 +123,7 @@ public static class OrbitCalculator
         // - 合併體位置固定於原點
         // - 幅度指數抑制 (e^-t)
         // ==========================================
-        float initialOmega = K * Mathf.Pow(chirpMass / 0.01f, 0.375f);
-        float ringdownOmega = initialOmega; // 延續合併瞬間角速度
+        float ringdownOmega = K * Mathf.Pow(chirpMass / 0.01f, 0.375f); // 延續合併瞬間角速度
         float currentRingdownPhase = 0f;
         float t_ringdown = timeStep;
         bool ringdownEnded = false;
@@ -156,7 +155,6 @@ public static class OrbitCalculator
         }
 
         // Silent Time (靜默段)：相位以固定角速度推進
-        float finalOmega = ringdownOmega; 
         // Starts at the t_ringdown reached after the loop ends, so there is a timeStep gap between
         // the last ringdown frame and the first silent one.
         for (float t_silence = t_ringdown; t_silence <= t_ringdown + silenceTime; t_silence += timeStep)
@@ -167,7 +165,7 @@ public static class OrbitCalculator
             data.positionB = Vector3.zero;
             data.strain = 0f;
             
-            currentRingdownPhase += finalOmega * timeStep;
+            currentRingdownPhase += ringdownOmega * timeStep;
             data.phase = currentRingdownPhase;
 
             frames.Add(data);
